@@ -252,13 +252,13 @@ public class Car : MonoBehaviour
 
 	void Start()
 	{
-		// Player sources get priority values 100 higher. In Unity a higher value means lower
+		// AI sources get priority values 100 higher. In Unity a higher value means lower
 		// priority.
 		bool isPlayer = (this == Race.race.player);
-		int priorityOffset = 0;
+		int priorityOffset = 100;
 		if (isPlayer)
 		{
-			priorityOffset = 100;
+			priorityOffset = 0;
 		}
 
 		float distance = LODManager.AudioDistance();
@@ -273,7 +273,7 @@ public class Car : MonoBehaviour
 			sourceEngine.Play();
 		}
 
-		if (clipEngineSecondary && priorityOffset >= 100)
+		if (clipEngineSecondary && isPlayer)
 		{
 			sourceEngineSecondary = gameObject.AddComponent<AudioSource>();
 			if (sourceEngineSecondary)

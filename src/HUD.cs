@@ -142,9 +142,7 @@ public class HUD : MonoBehaviour
                 {
                     timerUI.title.Set( StringTags.LAP_STATUS );
                 }
-                // The title check means a lap widget without a title child stays visible in quick
-                // races.
-                if ( lapUI && lapUI.title )
+                if ( lapUI )
                 {
                     // Remove lap counter in quick race.
                     lapUI.Enable( false );

@@ -24,6 +24,7 @@ public class HUDElement : MonoBehaviour
     int intValue;
     int intValue2;
     float floatValue;
+    float floatValue2;
     
     public Color color
     {
@@ -166,12 +167,11 @@ public class HUDElement : MonoBehaviour
             return;
         }
 
-        // The delta text is built only on entering this mode. Later calls while still in TimeDelta
-        // keep the old text even when the values change.
-        if ( type != HUDTypes.TimeDelta )
+        if ( type != HUDTypes.TimeDelta || floatValue != newTime || floatValue2 != deltaTime )
         {
             type = HUDTypes.TimeDelta;
             floatValue = newTime;
+            floatValue2 = deltaTime;
             
             HUD.stringBuilder.Length = 0;
             

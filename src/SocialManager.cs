@@ -107,11 +107,11 @@ public class SocialManager
 			if (Race.race) {
 				TimeOfDay timeOfDay = Race.race.GetComponent<TimeOfDay>();
 				if (timeOfDay) {
-					// Night race award checks the race clock between 21600 and 32400 seconds.
+					// Night race award checks the race clock before 21600 or after 75600 seconds.
 					const float dawn = 6 * 3600;
-					const float dusk = 9 * 3600;
+					const float dusk = 21 * 3600;
 					float currentTime = timeOfDay.CurrentTime();
-					if (currentTime > dawn && currentTime < dusk) {
+					if (currentTime < dawn || currentTime > dusk) {
 						Social.ReportProgress("YOUR_ACHIEVEMENT_NIGHT_RACE_ID", 100.0, submissionCallback);
 					}
 				}

@@ -278,7 +278,7 @@ public class TimeOfDay : MonoBehaviour {
 		    
 		    if (scenario.isNight != isNight) {
 				isNight = scenario.isNight;
-				int carsLength = Race.race.cars.Length;
+				int carsLength = Race.race ? Race.race.cars.Length : 0;
 				for (int i = 0; i < carsLength; ++i) {
 				    Race.race.cars[i].SetHeadlights(isNight);
 				}

@@ -176,7 +176,7 @@ public class EnduranceTests
         d.Execute("run 0.5");
         Assert.Equal(0.067f * hit / 60, p.damage, 5);
         Assert.False(p.rearEnder);
-        AudioSource sound = p.GetComponents<AudioSource>().Single(s => s.priority == 140);
+        AudioSource sound = p.GetComponents<AudioSource>().Single(s => s.priority == 40);
         Assert.True(sound.isPlaying && sound.clip);
     }
 
@@ -189,17 +189,33 @@ public class EnduranceTests
         Assert.Equal(new[] { ("YOUR_LEADERBOARD_TRACK_1_TIME_TRIAL_ID", (long)Mathf.RoundToInt(Race.race.player.lastLap * 1000)) },
             PlayGamesPlatform.reportedScores);
         d.Execute("click Main Menu");
-        // The player saved before the pit road with fuel for under a lap, three laps ahead, two seconds before the end.
-        Save(new RaceProxy { raceTime = 86398, bestLap = 60, cars = new[] { new CarProxy {
-            name = "Car 1", lap = 3, zone = 1, fuelRemaining = 0.03f, tireCondition = 1, waypointTimes = new float[0],
-            position = new VectorProxy(new Vector3(18, 0, -70)), waypointId = -1, pitPointId = -1 } } });
+        Save(LastLap());
         d.Execute("click Endurance");
         d.Execute("click Continue");
         d.Execute("run 4");
         for (int i = 0; i < 1200 && !Race.race.player.doneRace; i++) Engine.Frame();
         Assert.Equal(("YOUR_LEADERBOARD_ENDURANCE_ID", 4L), PlayGamesPlatform.reportedScores.Last());
-        Assert.Equal(new[] { "LAP_RECORD", "FULL_TANK", "LAP_RECORD", "FIRST_ENDURANCE_WIN", "NIGHT_RACE", "RACE_ENDURO" },
+        // The race clock starts at 07:00, so the race ends in the morning: no night race.
+        Assert.Equal(new[] { "LAP_RECORD", "FULL_TANK", "LAP_RECORD", "FIRST_ENDURANCE_WIN", "RACE_ENDURO" },
             PlayGamesPlatform.reportedProgress.Select(r => r.id.Replace("YOUR_ACHIEVEMENT_", "").Replace("_ID", "")));
+    }
+
+    // The player saved before the pit road with fuel for under a lap, three laps ahead, two seconds before the end.
+    static RaceProxy LastLap()
+    {
+        return new RaceProxy { raceTime = 86398, bestLap = 60, cars = new[] { new CarProxy {
+            name = "Car 1", lap = 3, zone = 1, fuelRemaining = 0.03f, tireCondition = 1, waypointTimes = new float[0],
+            position = new VectorProxy(new Vector3(18, 0, -70)), waypointId = -1, pitPointId = -1 } } };
+    }
+
+    [Fact]
+    public void Social_NightRaceForAnEnduranceFinishedAtNight()
+    {
+        Begin("Social=1", dir => Save(LastLap(), dir), "run 1.5", "click Endurance", "click Continue", "run 4", "touch gas");
+        // A track whose race clock starts at 23:00 ends its race at night.
+        Race.race.GetComponent<TimeOfDay>().startTime = 82801;
+        for (int i = 0; i < 1200 && !Race.race.player.doneRace; i++) Engine.Frame();
+        Assert.Contains(("YOUR_ACHIEVEMENT_NIGHT_RACE_ID", 100.0), PlayGamesPlatform.reportedProgress);
     }
 
     [Theory]

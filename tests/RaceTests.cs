@@ -583,4 +583,14 @@ public class RaceTests
         else e.SetTime(time, delta);
         Assert.Equal(text, e.GetComponent<Text>().text);
     }
+
+    [Fact]
+    public void HUDElement_SetTimeWithDeltaShowsNewValues()
+    {
+        Play.Fresh();
+        var e = new GameObject("Time", typeof(RectTransform), typeof(Text), typeof(HUDElement)).GetComponent<HUDElement>();
+        e.SetTime(75.25f, 2.75f);
+        e.SetTime(76.5f, 4.25f);
+        Assert.Equal("01:16.5 (+04.2)", e.GetComponent<Text>().text);
+    }
 }

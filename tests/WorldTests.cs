@@ -57,6 +57,21 @@ public class WorldTests
     }
 
     [Fact]
+    public void TimeOfDay_StartingAtNightWithNoRace_SetsTheNightShaders()
+    {
+        Play.Menu();
+        var go = new GameObject("Sky");
+        go.SetActive(false);
+        TimeOfDay tod = go.AddComponent<TimeOfDay>();
+        tod.startTime = 82800;
+        tod.scenarios = new[] { new TimeOfDayEntry { startTime = 75600, isNight = true } };
+        tod.materials = new[] { new TimeOfDayMaterial {
+            material = new Material(Shader.Find("Hippo/Track Day")), day = Shader.Find("Hippo/Track Day"), night = Shader.Find("Hippo/Track Night") } };
+        go.SetActive(true);
+        Assert.Equal("Hippo/Track Night", tod.materials[0].material.shader.name);
+    }
+
+    [Fact]
     public void Job25_LevelOfDetail_FromTheDevice()
     {
         Device(1024, 4, "Stand-in", "Stand-in Renderer", () =>
