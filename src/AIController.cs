@@ -158,7 +158,7 @@ public class AIController : MonoBehaviour
             if (car.tireCondition < 0.5f) {
                 // Worn tyres brake earlier: at tireCondition 0.1 the threshold drops by 0.25 * 0.4
                 // = 0.1, to 1.15.
-                brakeThreshold -= AI_COLLISION_LOOK_AHEAD * (0.5f - car.tireCondition);
+                brakeThreshold -= 0.25f * (0.5f - car.tireCondition);
             }
 
             if (idealSpeed > brakeThreshold) {
@@ -500,14 +500,14 @@ public class AIController : MonoBehaviour
 
             float fuelWindow = car.fuelRemaining * Race.race.baseFuelWindow * 0.9f;
 
-            if (timeRemainingOver < AI_BRAKE_LOOK_AHEAD || (timeRemainingOver < 4 && car.position < 3)) {
+            if (timeRemainingOver < 1.5f || (timeRemainingOver < 4 && car.position < 3)) {
                 
                 // Near the end the car pits only for heavy damage or if fuel will not last the
                 // remaining laps.
                 pit = car.damage > 0.5f || fuelWindow < Mathf.Min(timeRemainingOver, 1.1f);
             } else {
                 
-                pit = car.damage > AI_COLLISION_LOOK_AHEAD || car.tireCondition < AI_COLLISION_LOOK_AHEAD || fuelWindow < AI_BRAKE_LOOK_AHEAD;
+                pit = car.damage > 0.25f || car.tireCondition < 0.25f || fuelWindow < 1.5f;
             }
         }
 

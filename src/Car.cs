@@ -215,7 +215,7 @@ public class Car : MonoBehaviour
 				}
 			}
 			bounds.center = transform.InverseTransformPoint(bounds.center);
-			if (Mathf.Abs(bounds.center.x) > CAR_CRITICAL_FUEL ||
+			if (Mathf.Abs(bounds.center.x) > 0.01f ||
 			    Mathf.Abs(bounds.center.z) > 0.1f * bounds.extents.z)
 			{
 				Debug.LogError("Car " + name + " colliders are too far off centre.");
@@ -429,7 +429,7 @@ public class Car : MonoBehaviour
 			// The gear is picked from the square of the speed share. Higher gears therefore cover
 			// wider speed bands. Example: with 6 gears at half of 95% of maxSpeed, 0.25 * 6 gives
 			// gear 1.
-			float percent = speed / (TIRE_DROPOFF_TORQUE * maxSpeed);
+			float percent = speed / (0.95f * maxSpeed);
 			percent *= percent;
 			gearPercent = Mathf.Min(Mathf.Floor(percent * gears), gears - 1.0f);
 
@@ -451,7 +451,7 @@ public class Car : MonoBehaviour
 
 		if (sourceEngineSecondary)
 		{
-			float enginePitchV8 = Mathf.InverseLerp(OVERSTEER_MAX, maxSpeed, speed);
+			float enginePitchV8 = Mathf.InverseLerp(33.0f, maxSpeed, speed);
 			sourceEngineSecondary.volume = 0.5f * enginePitchV8 + 0.25f * currentThrottle;
 			sourceEngineSecondary.pitch = 0.75f + 0.25f * (enginePitchV8 + currentThrottle);
 		}
@@ -477,7 +477,7 @@ public class Car : MonoBehaviour
 			sourceTires.volume = Mathf.Sin(volOversteer * Mathf.PI / 2.0f);
 			if (!sourceTires.isPlaying)
 			{
-				sourceTires.pitch = Random.Range(TIRE_DROPOFF_TORQUE, 1.05f);
+				sourceTires.pitch = Random.Range(0.95f, 1.05f);
 				sourceTires.Play();
 			}
 		}
@@ -486,7 +486,7 @@ public class Car : MonoBehaviour
 			sourceTires.volume = understeer / UNDERSTEER_EFFECT;
 			if (!sourceTires.isPlaying)
 			{
-				sourceTires.pitch = Random.Range(TIRE_DROPOFF_TORQUE, 1.05f);
+				sourceTires.pitch = Random.Range(0.95f, 1.05f);
 				sourceTires.Play();
 			}
 		}
@@ -624,7 +624,7 @@ public class Car : MonoBehaviour
 			// Worn tyres raise the speed share below which throttle oversteer can start. Example:
 			// condition 0 gives 0.25 * 1.75 = 0.4375 of maxSpeed, and condition 1 gives 0.25.
 			float overOutput = OVERSTEER_THRESHOLD * Mathf.Lerp(TIRE_DROPOFF_OVERSTEER, 1.0f, tireCondition);
-			if (currentThrottle > TIRE_DROPOFF_BRAKING && speedPercent < overOutput)
+			if (currentThrottle > 0.9f && speedPercent < overOutput)
 			{
 				if (Mathf.Abs(rigidbody.angularVelocity.y) > OVERSTEER_MIN_ANGULAR && fuelRemaining > 0.0f)
 				{
@@ -640,7 +640,7 @@ public class Car : MonoBehaviour
 
 		float targetUndersteer = 0.0f;
 		float underOutput = UNDERSTEER_EFFECT * Mathf.Lerp(TIRE_DROPOFF_UNDERSTEER, 1.0f, tireCondition);
-		if (currentBrake > TIRE_DROPOFF_BRAKING && speed > 0.0f && Mathf.Abs(currentSteering) > 0.1f)
+		if (currentBrake > 0.9f && speed > 0.0f && Mathf.Abs(currentSteering) > 0.1f)
 		{
 			targetUndersteer = speedPercent * underOutput;
 		}
@@ -715,8 +715,8 @@ public class Car : MonoBehaviour
 
 			// One unit of throttle distance equals 1% of the throttle metres in a lap. Tyre and
 			// fuel use are then scaled by the window sizes set in Race.
-			float throttleMeters = Race.race.lapLength * Race.race.baseThrottlePct * CAR_CRITICAL_FUEL;
-			float brakeMeters = Race.race.lapLength * Race.race.baseBrakePct * CAR_CRITICAL_FUEL;
+			float throttleMeters = Race.race.lapLength * Race.race.baseThrottlePct * 0.01f;
+			float brakeMeters = Race.race.lapLength * Race.race.baseBrakePct * 0.01f;
 			adistance /= throttleMeters;
 			bdistance /= brakeMeters;
 
@@ -816,11 +816,11 @@ public class Car : MonoBehaviour
 
 					// A normal pointing forward in both cars' frames means this car was hit from
 					// behind. A backward normal on this car means it hit the car in front.
-					if (localCollisionDot > TIRE_DROPOFF_BRAKING && remoteCollisionDot > TIRE_DROPOFF_BRAKING)
+					if (localCollisionDot > 0.9f && remoteCollisionDot > 0.9f)
 					{
 						rearEnded = true;
 					}
-					else if (localCollisionDot < -TIRE_DROPOFF_BRAKING && remoteCollisionDot < TIRE_DROPOFF_BRAKING)
+					else if (localCollisionDot < -0.9f && remoteCollisionDot < 0.9f)
 					{
 						rearEnder = true;
 					}
@@ -848,7 +848,7 @@ public class Car : MonoBehaviour
 			if (Time.time - lastCollisionTime >= 2.0f * Time.deltaTime)
 			{
 				AudioClip clip = null;
-				float volume = Random.Range(TIRE_DROPOFF_TORQUE, 1.05f);
+				float volume = Random.Range(0.95f, 1.05f);
 
 				// Hits above 55.56 m/s use the large clip at random volume. Smaller hits map
 				// linearly to a volume from 0.33 to 1.0. Example: 27.78 gives 0.33 + 0.5 * 0.67,
@@ -861,12 +861,12 @@ public class Car : MonoBehaviour
 				{
 					clip = clipCollisionSmall;
 					volume = lastCollisionStrength / 55.56f;
-					volume = REVERSE_TORQUE + volume * 0.67f;
+					volume = 0.33f + volume * 0.67f;
 				}
 
 				if (clip)
 				{
-					sourceCollision.pitch = Random.Range(TIRE_DROPOFF_TORQUE, 1.05f);
+					sourceCollision.pitch = Random.Range(0.95f, 1.05f);
 					sourceCollision.volume = volume;
 					sourceCollision.clip = clip;
 					sourceCollision.Play();
@@ -1047,7 +1047,7 @@ public class Car : MonoBehaviour
 		float percent = Vector3.Magnitude(original - previous.transform.position) / pathway.magnitude;
 		// The car is placed 95% of the way along its measured distance from the previous waypoint.
 		// This keeps it from going past the target point.
-		percent = Mathf.Clamp(TIRE_DROPOFF_TORQUE * percent, 0.0f, 1.0f);
+		percent = Mathf.Clamp(0.95f * percent, 0.0f, 1.0f);
 		original = previous.transform.position + percent * pathway;
 
 		transform.rotation = Quaternion.LookRotation(pathway);
@@ -1077,7 +1077,7 @@ public class Car : MonoBehaviour
 					Rect otherRect = new Rect(-(car.extents.x + extents.x),
 					                          -(car.extents.z + extents.z),
 					                          2.0f * (car.extents.x + extents.x),
-					                          (2.0f * (car.extents.z + extents.z) + car.speed * STEERING_TILT_MULTIPLIER / 16 * 2));
+					                          (2.0f * (car.extents.z + extents.z) + car.speed * 0.25f));
 
 					leftOccupied |= otherRect.Contains(car.transform.InverseTransformPoint(leftSide));
 					rightOccupied |= otherRect.Contains(car.transform.InverseTransformPoint(rightSide));
