@@ -73,7 +73,7 @@ public class CameraController : MonoBehaviour
                 
                 // Blends from facing to velocity as forward speed goes from 0.5 to 5, e.g. 2.75
                 // gives halfway.
-                dir = Vector3.Lerp (fwd, target.rigidbody.velocity.normalized, (localVelocity.z - 0.5f) / 4.5f);
+                dir = Vector3.Lerp (fwd, target.rigidbody.velocity.normalized, (localVelocity.z - FacingThreshold) / (MovingThreshold - FacingThreshold));
             }
 
         } else {

@@ -22,7 +22,7 @@ public class Car : MonoBehaviour
 	public const float STEERING_MIN = 0.15f;
 	public const float STEERING_LOW_SPEED_CUTOFF = 5.56f;	// 20 km/h
 	public const float STEERING_LOW_SPEED_AMOUNT = 45.0f;
-	private float steeringSpeed = 9.0f;
+	private float steeringSpeed = STEERING_SPEED;
 	public const float REVERSE_TORQUE = 0.33f;
 
 	// Steering effects

@@ -407,7 +407,7 @@ public class MainMenu : MonoBehaviour
 			newLOD = LODManager.Calculate();
 		}
 		GUILayout.EndHorizontal();
-		if (LODManager.NativeWidth > 1920) {
+		if (LODManager.NativeWidth > LODManager.WidthLimit) {
 			// The toggle shows the opposite of newLimitRes: checked means unlimited resolution.
 			newLimitRes = !GUILayout.Toggle(!newLimitRes, StringTable.Get(StringTags.LOD_RES_UNLIMITED));
 		}

@@ -118,7 +118,7 @@ public class PlayerController : MonoBehaviour {
                 int tutorials = PlayerPrefs.GetInt("Tutorials", 0);
                 if ((tutorials & 8) == 0) {
                     // Critical means over 0.75 damage or under 0.01 fuel remaining.
-                    if (car.damage > 0.75f || car.fuelRemaining < 0.01f) {
+                    if (car.damage > 0.75f || car.fuelRemaining < Car.CAR_CRITICAL_FUEL) {
                         Race.race.Notify(StringTags.TUTORIAL_CRITICAL, PauseModes.Resuming);
                         tutorials |= 8;
                     }
