@@ -494,17 +494,17 @@ public class AIController : MonoBehaviour
         if (Race.race.flag == Flags.Green) {
 
             // pit stop logic
-            float timeRemainingOver = float.PositiveInfinity;
+            float lapsRemaining = float.PositiveInfinity;
             if (car.lap > 1)
-                timeRemainingOver = Race.race.TimeRemaining () / Race.race.bestLap + 1;
+                lapsRemaining = Race.race.TimeRemaining () / Race.race.bestLap + 1;
 
             float fuelWindow = car.fuelRemaining * Race.race.baseFuelWindow * 0.9f;
 
-            if (timeRemainingOver < 1.5f || (timeRemainingOver < 4 && car.position < 3)) {
+            if (lapsRemaining < 1.5f || (lapsRemaining < 4 && car.position < 3)) {
                 
                 // Near the end the car pits only for heavy damage or if fuel will not last the
                 // remaining laps.
-                pit = car.damage > 0.5f || fuelWindow < Mathf.Min(timeRemainingOver, 1.1f);
+                pit = car.damage > 0.5f || fuelWindow < Mathf.Min(lapsRemaining, 1.1f);
             } else {
                 
                 pit = car.damage > 0.25f || car.tireCondition < 0.25f || fuelWindow < 1.5f;

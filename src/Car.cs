@@ -710,18 +710,18 @@ public class Car : MonoBehaviour
 		if (Race.enduranceRules)
 		{
 			float distance = Mathf.Abs(speed) * Time.deltaTime;
-			float adistance = Mathf.Abs(currentThrottle) * distance;
-			float bdistance = Mathf.Abs(currentBrake) * distance;
+			float throttleDistance = Mathf.Abs(currentThrottle) * distance;
+			float brakeDistance = Mathf.Abs(currentBrake) * distance;
 
 			// One unit of throttle distance equals 1% of the throttle metres in a lap. Tyre and
 			// fuel use are then scaled by the window sizes set in Race.
 			float throttleMeters = Race.race.lapLength * Race.race.baseThrottlePct * 0.01f;
 			float brakeMeters = Race.race.lapLength * Race.race.baseBrakePct * 0.01f;
-			adistance /= throttleMeters;
-			bdistance /= brakeMeters;
+			throttleDistance /= throttleMeters;
+			brakeDistance /= brakeMeters;
 
 			// Spread out total damage for a lap evenly over all waypoints
-			float tirePer = TIRE_WEAR_THROTTLE * adistance + TIRE_WEAR_BRAKE * bdistance;
+			float tirePer = TIRE_WEAR_THROTTLE * throttleDistance + TIRE_WEAR_BRAKE * brakeDistance;
 
 			// A little faster with a lot of steering
 			float scale = 1.0f + Mathf.Abs(oversteer) + understeer / UNDERSTEER_EFFECT / 2;
@@ -733,7 +733,7 @@ public class Car : MonoBehaviour
 
 			tireCondition = Mathf.Max(tireCondition - tirePer, 0.0f);
 
-			float fuelPer = adistance;
+			float fuelPer = throttleDistance;
 			scale = 1.0f + Mathf.Abs(oversteer);
 			fuelPer *= scale;
 

@@ -619,11 +619,11 @@ public class HUD : MonoBehaviour
             index = behind.waypointTimes.Length - 1;
         }
 
-        // Both cars' times at the same waypoint are compared. The names are swapped relative to
-        // the cars they read from, but the gap is the back marker's time minus the leader's.
-        float aheadTime = behind.waypointTimes[ index ];
-        float behindTime = ahead.waypointTimes[ index ];
-        float gap = aheadTime - behindTime;
+        // Both cars' times at the same waypoint are compared: the gap is the back marker's time
+        // minus the leader's.
+        float laterTime = behind.waypointTimes[ index ];
+        float earlierTime = ahead.waypointTimes[ index ];
+        float gap = laterTime - earlierTime;
         
         // If our waypoints do not match, extend the gap by how far ahead of the back marker,
         // we are with respect to elapsed race time since their last waypoint.
@@ -631,10 +631,10 @@ public class HUD : MonoBehaviour
         {
             // Time since the leader passed the back marker's current waypoint. This is the larger
             // value when the leader has moved further ahead.
-            behindTime = ahead.waypointTimes[ behind.waypointIndex ];
-            aheadTime = Time.time;
+            earlierTime = ahead.waypointTimes[ behind.waypointIndex ];
+            laterTime = Time.time;
 
-            float extraGap = aheadTime - behindTime;
+            float extraGap = laterTime - earlierTime;
             if ( extraGap > gap )
             {
                 gap = extraGap;

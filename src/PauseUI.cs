@@ -161,7 +161,7 @@ public class PauseUI : MonoBehaviour {
     private void TimeTrialUI() {
         // A time equal to the record counts as a new record.
         if (fParams[0] <= fParams[1]) {
-            GUILayout.Label(StringTable.Get(StringTags.TIME_TRIAL_NWE_RECORD), "Bold");
+            GUILayout.Label(StringTable.Get(StringTags.TIME_TRIAL_NEW_RECORD), "Bold");
         } else {
             GUILayout.Label(StringTable.Get(StringTags.TIME_TRIAL_COMPLETE), "Bold");
         }
