@@ -315,7 +315,7 @@ public class AIController : MonoBehaviour
 
         // Target height is flattened to the car's so steering angle only depends on the horizontal
         // plane.
-        UnityEngine.Vector3 newPrimary = primaryNode.transform.position;
+        Vector3 newPrimary = primaryNode.transform.position;
         newPrimary.y = transform.position.y;
         primary = newPrimary;
 

@@ -1405,15 +1405,13 @@ public class Car : MonoBehaviour
 			// Pit path points are followed at height 0.
 			goal.y = 0.0f;
 
-			Quaternion rotate = transform.rotation;
-
 			transform.position = Vector3.MoveTowards(transform.position, goal, Time.deltaTime * 27.77f);
 			Vector3 offset = goal - transform.position;
 			// While the car is more than about 0.32 m away, it turns gradually toward the goal.
 			// Within 1 m it snaps to face the goal. Once it is closer than that, it has arrived.
 			if (offset.sqrMagnitude >= 0.1f)
 			{
-				rotate = Quaternion.LookRotation(offset);
+				Quaternion rotate = Quaternion.LookRotation(offset);
 				if (offset.sqrMagnitude > 1.0f)
 				{
 					transform.rotation = Quaternion.RotateTowards(transform.rotation, rotate, Time.deltaTime * 360.0f);

@@ -646,15 +646,12 @@ public class HUD : MonoBehaviour
         // recorded time between the two cars' waypoints, plus a margin.
         if ( behind.lap >= 1 )
         {
-            // Get the waypoint indices for both cars.
-            int behindIndex = behind.waypointIndex;
-            int aheadIndex = ahead.waypointIndex;
             // How long since the leader passed the back marker's last waypoint.
             float localGap = Time.time - ahead.waypointTimes[ index ];
             
             // The back marker's own recorded split between the two cars' waypoints, plus 5 seconds
             // of margin. Any excess of the live gap over this is taken off the estimate.
-            float gapBase = behind.waypointTimes[ aheadIndex ] - behind.waypointTimes[ behindIndex ] + 5;
+            float gapBase = behind.waypointTimes[ ahead.waypointIndex ] - behind.waypointTimes[ behind.waypointIndex ] + 5;
             
             if ( ( localGap - gapBase ) > 0 )
             {

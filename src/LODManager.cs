@@ -78,7 +78,7 @@ public class LODManager : MonoBehaviour
 		
 		// determine realtime shadow support
 		realtimeShadowSupport=true;
-		if (NativeWidth<=LODManager.WidthLimit)
+		if (NativeWidth<=WidthLimit)
 		{
 			string vendor=SystemInfo.graphicsDeviceVendor.ToLower();
 			string device=SystemInfo.graphicsDeviceName.ToLower();
@@ -87,7 +87,7 @@ public class LODManager : MonoBehaviour
 				// Tegra GPUs don't support it at half-scene resolution
 				// Tegra 3 doesn't support it at all, BUT some versions of Unity incorrectly report support
 				// so we have to check the device name
-				if (NativeWidth<LODManager.WidthLimit || device.Contains("tegra 3") || device.Contains("tegra 2"))
+				if (NativeWidth<WidthLimit || device.Contains("tegra 3") || device.Contains("tegra 2"))
 				{
 					realtimeShadowSupport=false;
 				}
@@ -162,7 +162,7 @@ public class LODManager : MonoBehaviour
 			lod=999;
 			break;
 		}
-		UnityEngine.Shader.globalMaximumLOD=lod;
+		Shader.globalMaximumLOD=lod;
 	
 		Application.targetFrameRate=60;
 	}
@@ -225,7 +225,7 @@ public class LODManager : MonoBehaviour
 		{
 			result=1;
 		}
-		else if (width<=LODManager.WidthLimit)
+		else if (width<=WidthLimit)
 		{
 			result=2;
 		}

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Advertisements;
 using System.Collections;
-using System.Runtime.InteropServices;
 
 public class MainMenu : MonoBehaviour
 {
@@ -833,7 +832,7 @@ public class MainMenu : MonoBehaviour
 	/// The optional parameter lets this method serve as the ad's ShowResult callback and also be
 	/// called with no argument. The result is ignored.
 	/// </summary>
-	void loadRaceNow([Optional, DefaultParameterValue(ShowResult.Finished)] ShowResult result) {
+	void loadRaceNow(ShowResult result = ShowResult.Finished) {
 		if (pendingLevel > 0) {
 			Time.timeScale = 0f;
 			Application.LoadLevel(pendingLevel);

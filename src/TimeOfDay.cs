@@ -256,8 +256,7 @@ public class TimeOfDay : MonoBehaviour {
 		RenderSettings.fogColor = Color.Lerp(
             blendFrom.fogColour, scenario.fogColour, totalProgress);
 		if (mainLight) {
-            Quaternion q = mainLight.transform.rotation;
-            Vector3 v = q.eulerAngles;
+            Vector3 v = mainLight.transform.rotation.eulerAngles;
             v.x = Mathf.Lerp(
                 blendFrom.lightHeight, scenario.lightHeight, totalProgress);
             mainLight.transform.rotation = Quaternion.Euler(v);

@@ -91,7 +91,7 @@ public class Wheel : MonoBehaviour {
         }
         wheelModel = mesh.transform;
         if (wheelModel) {
-            transform.position = wheelModel.transform.position;
+            transform.position = wheelModel.position;
             if (physics) {
                 // Sensible defaults
                 if (wheelModel.renderer.bounds.size.y > 0) {
